@@ -13,7 +13,7 @@ public interface INitroApiClient
 
     Task<OtpRequestResponse> RequestOtpAsync(string phone, CancellationToken ct = default);
     /// <summary>
-    /// When callers omit them, deviceName here and label on RegisterIpAsync share the same default
+    /// When callers omit them, deviceName here and deviceLabel on RegisterIpAsync share the same default
     /// text.
     /// </summary>
     Task<AuthVerifyResponse> VerifyOtpAsync(string phone, string code, string deviceName = "PingRah Windows", CancellationToken ct = default);
@@ -23,7 +23,7 @@ public interface INitroApiClient
     /// null as well as exceptions.
     /// </summary>
     Task<ProfileResponse?> GetProfileAsync(string token, CancellationToken ct = default);
-    Task<ProfileResponse?> RegisterIpAsync(string token, string? ip = null, string label = "PingRah Windows", CancellationToken ct = default);
+    Task<ProfileResponse?> RegisterIpAsync(string token, string? ip = null, string deviceLabel = "PingRah Windows", CancellationToken ct = default);
     Task LogoutAsync(string token, CancellationToken ct = default);
 
     Task<List<SupportTicketDto>> GetTicketsAsync(string token, CancellationToken ct = default);

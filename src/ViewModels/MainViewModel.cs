@@ -11,13 +11,6 @@ using AlbeZo.Windows.Services;
 
 namespace AlbeZo.Windows.ViewModels;
 
-public enum ConnectionState
-{
-    Disconnected,
-    Connecting,
-    Connected
-}
-
 /// <summary>
 /// View model for the main window. It holds sign-in state, subscription display, IP registration,
 /// the DNS connection state, latency, support tickets, domain requests, maintenance notices and the

@@ -1,0 +1,6 @@
+namespace AlbeZo.Windows.Models;
+
+public sealed class PaymentMethodsDto
+{
+    public string? TelegramBotUsername { get; set; }
+}

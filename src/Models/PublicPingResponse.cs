@@ -1,0 +1,5 @@
+namespace AlbeZo.Windows.Models;
+
+public sealed class PublicPingResponse
+{
+}
