@@ -20,8 +20,9 @@ public sealed class ConnectionTests
         var applied = h.NetshLines;
         Assert.Contains(applied, l => l.StartsWith("interface ipv4 set dnsservers name=") && l.EndsWith("source=static address=127.0.0.1 register=primary validate=no"));
         Assert.Contains(applied, l => l.StartsWith("interface ipv4 add dnsservers name=") && l.EndsWith("address=127.0.0.2 index=2 validate=no"));
+        await Task.Delay(1100);
         vm.TickSecond();
-        Assert.Matches(@"^\d\d:\d\d:\d\d$", vm.SessionDurationText);
+        Assert.NotEqual("00:00:00", vm.SessionDurationText);
 
         await vm.ToggleConnectAsync();
         Assert.Equal(ConnectionState.Disconnected, vm.ConnectionState);
