@@ -24,7 +24,8 @@ public sealed class Harness : IAsyncDisposable
             root = root.Parent!;
         }
 
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(root.FullName, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Root = root.FullName;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 
     private Harness(WebApplication server)
@@ -38,6 +39,8 @@ public sealed class Harness : IAsyncDisposable
         Environment.SetEnvironmentVariable("NETSH_LOG", Path.Combine(StateDir, "netsh.log"));
         Environment.SetEnvironmentVariable("NETSH_FAIL", null);
     }
+
+    public static string Root { get; }
 
     public WebApplication Server { get; }
     public NitroStore Store { get; }
