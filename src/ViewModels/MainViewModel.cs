@@ -939,9 +939,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
         PingBusy = true;
         try
         {
-            var latency = await _pingService.MeasureLatencyMsAsync(_config.PrimaryDns);
             // A null latency shows as "-- ms" and the "warn" level.
-            PingMs = latency;
+            PingMs = await _pingService.MeasureLatencyMsAsync(_config.PrimaryDns);
         }
         finally
         {
